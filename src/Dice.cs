@@ -95,6 +95,8 @@ internal static class Dice
 
     public static void Init()
     {
+        // A new stage starts clean: no dice, effects or timer rows, and the player back in the pod.
+        SceneManager.sceneLoaded += (_, _) => { Game.ResetStage(); ClearStage(); };
         try
         {
             // The type must be registered with IL2CPP before AddComponent can create it.

@@ -15,7 +15,10 @@ public class DiceHud : MonoBehaviour {
     /// </summary>
     public DiceHud(IntPtr ptr) : base(ptr) { }
 
-    private void Update() => ConfigReload.Tick(); // config reload
+    private void Update() {
+        ConfigReload.Tick(); // config reload
+        Dice.Tick();
+    }
 
     /// <summary>A one-line announcement. Shows nothing.</summary>
     public static void Announce(string text) {

@@ -16,7 +16,18 @@ internal static class InvisibleNoSeek {
 /// <summary>
 /// Hooks into the run.
 /// </summary>
+[HarmonyPatch]
 internal static class DicePatches {
+
+    /// <summary>The player stepped out of the landing pod: dice can drop from now on.</summary>
+    [HarmonyPatch(typeof(DropPod), "OnPlayerExit")]
+    [HarmonyPostfix]
+    static void LeftPod() => Game.OutOfPod = true;
+
+    /// <summary>The extraction countdown started.</summary>
+    [HarmonyPatch(typeof(DRS.UI.UIDropPodCountdown), "StartCountdown")]
+    [HarmonyPostfix]
+    static void ExtractionCountdown() => Game.ExtractionStarted = true;
 
     /// <summary>Enemy killed: start its drop. <paramref name="__0"/> = the enemy.</summary>
     [HarmonyPatch(typeof(PickupSpawner), "OnEnemyDeath")]

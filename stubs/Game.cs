@@ -1,6 +1,7 @@
 // Stand-in for the game the plug-in is made for: its player, enemies, weapons, pickups, stats and HUD,
 // with only the members the plug-in calls, doing plain work on the stand-in Unity scene (Unity.cs).
-// Methods the plug-in patches are kept from inlining, so Harmony's patches take.
+// Stage builds a stage the way the game does and acts as the player on it; the example and the tests
+// share it. Methods the plug-in patches are kept from inlining, so Harmony's patches take.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -168,8 +169,7 @@ public class WeaponHandler : MonoBehaviour
     public bool Fire()
     {
         if (ReloadLeft > 0) return false;
-        Object.FindObjectsOfType<Enemy>().OrderBy(e => (e.transform.position - transform.position).magnitude).FirstOrDefault()
-            ?.TakeDamage(10, false, EDamageType.Bullet, false, EDamageSource.Unassigned, GetComponent<Player>(), false);
+        Stage.Nearest()?.TakeDamage(10, false, EDamageType.Bullet, false, EDamageSource.Unassigned, GetComponent<Player>(), false);
         if (!UnlimitedAmmo && --CurrentAmmo <= 0) ReloadLeft = 1.5f;
         return true;
     }
@@ -345,4 +345,99 @@ namespace DRS.UI
             if (left > 0) countdownText.text = Mathf.CeilToInt(left -= Time.deltaTime).ToString();
         }
     }
+}
+
+/// <summary>A stage as the game builds it, and what the player does on it.</summary>
+public static class Stage
+{
+    public static Player Player => Object.FindObjectOfType<Player>();
+
+    /// <summary>Loads a new stage in the biome: the player in the landing pod with three weapons (one places turrets), Bosco, the spawners and the HUD.</summary>
+    public static void Load(EBiomeType biome) => SceneManager.LoadScene("Stage", () =>
+    {
+        var p = new GameObject("Player", typeof(Player)).GetComponent<Player>();
+        p.Collider = p.gameObject.AddComponent<Collider>();
+        p.Collider.bounds = new Bounds { size = new Vector3(1, 2, 1) };
+        p.runSettingsManager.BiomeData = new BiomeData { BiomeType = biome, PrimaryCraftingMaterials = new[] { ECurrency.OstrumCrystal, ECurrency.FossilBerries } };
+        p.Bosco = new GameObject("Bosco", typeof(Bosco)).GetComponent<Bosco>();
+        Weapon<WeaponHandler>(p, new WeaponSkillData { Title = "Pistol" }, 3, "Quick Draw");
+        Weapon<WeaponHandler>(p, new WeaponSkillData { Title = "Shotgun" }, 5, "Buckshot", "Wide Spread");
+        Weapon<SpawnWeaponHandler>(p, new SpawnWeaponSkillData { Title = "Sentry Turret" }, 2);
+        new GameObject("Drop Pod", typeof(DropPod));
+        new GameObject("Pickups", typeof(PickupSpawner));
+        new GameObject("Enemies", typeof(EnemySpawner));
+
+        var hud = new GameObject("HUD", typeof(RectTransform), typeof(UICoreForm));
+        var form = hud.GetComponent<UICoreForm>();
+        form.locSwarmIncAnnouncement = new LocalizedString("SWARM INCOMING");
+        form.announcement = Ui("Banner", hud).AddComponent<UICoreAnnouncement>();
+        form.announcement.text = Ui("Text", form.announcement.gameObject).AddComponent<TMP_Text>();
+        form.announcement.gameObject.SetActive(false);
+        var countdown = Ui("Extraction", hud).AddComponent<UIDropPodCountdown>();
+        var content = Ui("Content", countdown.gameObject);
+        countdown.content = (RectTransform)content.transform;
+        countdown.content.sizeDelta = new Vector2(300, 30);
+        countdown.titleText = Ui("Title", content).AddComponent<TMP_Text>();
+        countdown.titleText.text = "EXTRACTION";
+        countdown.countdownText = Ui("Time", content).AddComponent<TMP_Text>();
+        content.SetActive(false);
+    });
+
+    private static void Weapon<T>(Player p, WeaponSkillData data, int level, params string[] overclocks) where T : WeaponHandler
+    {
+        var h = p.gameObject.AddComponent<T>();
+        h.Data = data;
+        h.WeaponLevel = level;
+        foreach (var oc in overclocks) h.AllOverclocks.Add(new AOverclockData { name = oc });
+        p.Weapons.Add(h);
+    }
+
+    private static GameObject Ui(string name, GameObject parent)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.parent = parent.transform;
+        return go;
+    }
+
+    public static List<Enemy> Enemies => Object.FindObjectOfType<EnemySpawner>().enemies.Where(e => e && !e.IsDead).ToList();
+
+    private static IEnumerable<Enemy> ByDistance() => Enemies.OrderBy(e => (e.transform.position - Player.transform.position).magnitude);
+    public static Enemy Nearest() => ByDistance().FirstOrDefault();
+
+    /// <summary>N enemies appear in a ring 8 units around the player.</summary>
+    public static void Spawn(int n)
+    {
+        var spawner = Object.FindObjectOfType<EnemySpawner>();
+        for (int i = 0; i < n; i++)
+            spawner.Spawn(Player.transform.position + new Vector3(MathF.Cos(i * 2 * MathF.PI / n), 0, MathF.Sin(i * 2 * MathF.PI / n)) * 8);
+    }
+
+    public static void LeavePod() => Object.FindObjectOfType<DropPod>().OnPlayerExit();
+
+    /// <summary>The player's shots kill n enemies, nearest first.</summary>
+    public static void Kill(int n)
+    {
+        foreach (var e in ByDistance().Take(n))
+            e.TakeDamage((long)MathF.Ceiling(e.CurrentHP), false, EDamageType.Bullet, false, EDamageSource.Unassigned, Player, false);
+    }
+
+    public static void Hit() => Nearest()?.Attack(Player);
+
+    public static void Fire()
+    {
+        foreach (var w in Player.Weapons) w.Fire();
+    }
+
+    /// <summary>The player picks up an artifact that scales Nitra find with the Nitra in the wallet.</summary>
+    public static void PickUpArtifact() => Player.EquippedArtifacts.Add(new Artifact
+    {
+        Data = new ScaleStatWithWalletArtifactData
+        {
+            name = "Nitra artifact",
+            CurrencyType = ECurrency.Nitra,
+            StatModPrCurrency = new[] { new StatMod(EStatType.NitraFind, EModGroupType.Additive, 0.01f) },
+        },
+    });
+
+    public static void Extract() => Object.FindObjectOfType<UIDropPodCountdown>().StartCountdown(60);
 }

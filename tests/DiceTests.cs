@@ -34,8 +34,9 @@ public class DiceTests
         foreach (var section in new[] { "Dice", "Dice Effects - Weights", "Dice Effects - Durations", "Dice Effects - Bosco Backup", "Dice Effects - Amounts" })
             Assert.Contains($"[{section}]", config);
         Assert.Equal(39, config.Split('\n').Count(l => !l.StartsWith("#") && l.Contains(" = ")));
-        Assert.Equal(new[] { "BaseEnemyBehaviour.HandleSeekPathing", "UICoreAnnouncement.AnimateIn", "UICoreAnnouncement.OnDisappearComplete",
-                "UICoreAnnouncement.Show", "UICoreAnnouncement.UpdateText" },
+        Assert.Equal(new[] { "BaseEnemyBehaviour.HandleSeekPathing", "CoreGameEvents.TriggerEnemySpawn", "DropPod.OnPlayerExit", "Enemy.TakeDamage",
+                "PickupSpawner.OnEnemyDeath", "Player.TakeDamage", "UICoreAnnouncement.AnimateIn", "UICoreAnnouncement.OnDisappearComplete",
+                "UICoreAnnouncement.Show", "UICoreAnnouncement.UpdateText", "UIDropPodCountdown.StartCountdown" },
             Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType.Assembly == typeof(Player).Assembly)
                 .Select(m => $"{m.DeclaringType.Name}.{m.Name}").OrderBy(n => n, StringComparer.Ordinal));
         Assert.Contains(Engine.Objects, o => o.name == "LuckyDice.Hud");
