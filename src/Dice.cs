@@ -511,24 +511,21 @@ internal static class Dice
             try
             {
                 // The first enemy ever slowed calibrates the mode: it gets factor-1 as a
-                // MoveSpeedAdd mod, then the speed is re-read. slowMode is never reset, so later
-                // stages reuse the result.
+                // MoveSpeedAdd mod that ends at once, then the speed is re-read. slowMode is never
+                // reset, so later stages reuse the result.
                 if (slowMode == 0)
                 {
                     double before = en.MoveSpeed.Value;
-                    AddSlow(en, seconds, factor - 1f);
+                    AddSlow(en, 0f, factor - 1f);
                     double flat = en.MoveSpeed.Value;
                     double ratio = before > 0 ? flat / before : 1.0;
                     // With factor 0.5 the value is -0.5. If speed goes from 10 to 9.5 (ratio
                     // 0.95), the mod is additive, mode 1. A ratio below 0.25 means it acted as a
-                    // multiplier, mode 2, and later enemies are given factor itself.
+                    // multiplier, mode 2, and enemies, this one too, are given factor itself.
                     slowMode = ratio < factor * 0.5 ? 2 : 1;
                     Plugin.Logger.LogInfo($"SlowMo calibration: speed {before:0.###} -> {flat:0.###} (ratio {ratio:0.##}, wanted {factor:0.##}) => {(slowMode == 1 ? "additive" : "multiplier")} mode");
                 }
-                else
-                {
-                    AddSlow(en, seconds, slowMode == 1 ? factor - 1f : factor);
-                }
+                AddSlow(en, seconds, slowMode == 1 ? factor - 1f : factor);
 
                 n++;
             }
