@@ -158,10 +158,9 @@ internal static class Dice
                 var coll = Game.GetPlayer()?.Collider;
                 if (coll != null)
                 {
-                    var b = coll.bounds;
                     // Uses 55% of the player's collider height, so a 2-unit tall dwarf gives a
                     // 1.1-unit dice. The clamp keeps odd bounds in 0.3-5.
-                    size = Mathf.Clamp(b.size.y * 0.55f, 0.3f, 5f);
+                    size = Mathf.Clamp(coll.bounds.size.y * 0.55f, 0.3f, 5f);
                 }
             }
             catch { }
@@ -234,10 +233,10 @@ internal static class Dice
             // pickup waits.
             if (player == null || !player.IsAlive) continue;
 
-            Vector3 ppos3 = t.position;
+            Vector3 dicePos = t.position;
             // Only horizontal distance counts, so a player above or below the dice can still
             // collect it.
-            var flat = new Vector3(ppos.x - ppos3.x, 0f, ppos.z - ppos3.z);
+            var flat = new Vector3(ppos.x - dicePos.x, 0f, ppos.z - dicePos.z);
             float dist = flat.magnitude;
 
             // Once inside the pickup radius the dice keeps flying toward the player even if they
@@ -249,9 +248,8 @@ internal static class Dice
                 // Speed grows with distance so a fast player can't outrun it: at 4 units it moves
                 // at 24 u/s, with 12 u/s as the floor.
                 float speed = Mathf.Max(12f, dist * 6f);
-                float cy = d.BaseY;
-                var target = new Vector3(ppos.x, cy, ppos.z);
-                t.position = Vector3.MoveTowards(ppos3, target, speed * dt);
+                var target = new Vector3(ppos.x, d.BaseY, ppos.z);
+                t.position = Vector3.MoveTowards(dicePos, target, speed * dt);
                 // dist was measured before this frame's move, so the pickup triggers a frame after
                 // the dice gets within 0.8.
                 if (dist < 0.8f)
@@ -264,7 +262,7 @@ internal static class Dice
             else
             {
                 float bob = Mathf.Sin(d.Age * 3f) * 0.15f * t.localScale.y;
-                t.position = new Vector3(ppos3.x, d.BaseY + bob, ppos3.z);
+                t.position = new Vector3(dicePos.x, d.BaseY + bob, dicePos.z);
             }
         }
     }
@@ -377,10 +375,10 @@ internal static class Dice
                     // the fallback array has six.
                     var m = pool[Rng.Next(pool.Length)];
                     // Upper bound is exclusive: 2 to 8 inclusive.
-                    int am = Rng.Next(2, 9);
-                    GiveCurrency(m, am);
-                    Plugin.Logger.LogInfo($"Biome mineral: +{am} {MineralName(m)} (rich here: {string.Join(", ", pool)}).");
-                    stamp = $"+{am} {MineralName(m).ToUpperInvariant()}";
+                    int amount = Rng.Next(2, 9);
+                    GiveCurrency(m, amount);
+                    Plugin.Logger.LogInfo($"Biome mineral: +{amount} {MineralName(m)} (rich here: {string.Join(", ", pool)}).");
+                    stamp = $"+{amount} {MineralName(m).ToUpperInvariant()}";
                     break;
                 case DiceEffect.Nitra:
                     GiveCurrency(ECurrency.Nitra, NitraAmount.Value);
@@ -517,13 +515,13 @@ internal static class Dice
                 {
                     double before = en.MoveSpeed.Value;
                     AddSlow(en, 0f, factor - 1f);
-                    double flat = en.MoveSpeed.Value;
-                    double ratio = before > 0 ? flat / before : 1.0;
+                    double after = en.MoveSpeed.Value;
+                    double ratio = before > 0 ? after / before : 1.0;
                     // With factor 0.5 the value is -0.5. If speed goes from 10 to 9.5 (ratio
                     // 0.95), the mod is additive, mode 1. A ratio below 0.25 means it acted as a
                     // multiplier, mode 2, and enemies, this one too, are given factor itself.
                     slowMode = ratio < factor * 0.5 ? 2 : 1;
-                    Plugin.Logger.LogInfo($"SlowMo calibration: speed {before:0.###} -> {flat:0.###} (ratio {ratio:0.##}, wanted {factor:0.##}) => {(slowMode == 1 ? "additive" : "multiplier")} mode");
+                    Plugin.Logger.LogInfo($"SlowMo calibration: speed {before:0.###} -> {after:0.###} (ratio {ratio:0.##}, wanted {factor:0.##}) => {(slowMode == 1 ? "additive" : "multiplier")} mode");
                 }
                 AddSlow(en, seconds, slowMode == 1 ? factor - 1f : factor);
 

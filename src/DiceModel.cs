@@ -104,44 +104,44 @@ internal static class DiceModel {
             shader = Shader.Find(n);
             if (shader != null) { Plugin.Logger.LogInfo($"Dice shader: {n}"); break; }
         }
-        Material load;
+        Material mat;
         if (shader != null) {
-            load = new Material(shader);
+            mat = new Material(shader);
         } else {
             // Borrow any material from the scene.
             var donor = UnityEngine.Object.FindObjectOfType<MeshRenderer>();
             if (donor == null || donor.sharedMaterial == null)
                 throw new Exception("no usable shader found");
             // A copy, so the texture and colour changes below leave the donor's material alone.
-            load = new Material(donor.sharedMaterial);
-            Plugin.Logger.LogInfo($"Dice shader borrowed: {load.shader.name}");
+            mat = new Material(donor.sharedMaterial);
+            Plugin.Logger.LogInfo($"Dice shader borrowed: {mat.shader.name}");
         }
 
         // Replace whatever texture the donor/shader came with.
-        load.mainTexture = tex;
-        if (load.HasProperty("_BaseMap")) load.SetTexture("_BaseMap", tex);   // URP
-        if (load.HasProperty("_MainTex")) load.SetTexture("_MainTex", tex);   // built-in
+        mat.mainTexture = tex;
+        if (mat.HasProperty("_BaseMap")) mat.SetTexture("_BaseMap", tex);   // URP
+        if (mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", tex);   // built-in
 
         // Plain white base so the texture shows as it is.
-        if (load.HasProperty("_BaseColor")) load.SetColor("_BaseColor", Color.white);
-        if (load.HasProperty("_Color")) load.SetColor("_Color", Color.white);
+        if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", Color.white);
+        if (mat.HasProperty("_Color")) mat.SetColor("_Color", Color.white);
 
         // A little shine so the faces catch light.
-        if (load.HasProperty("_Metallic")) load.SetFloat("_Metallic", 0.3f);
-        if (load.HasProperty("_Smoothness")) load.SetFloat("_Smoothness", 0.55f);
+        if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", 0.3f);
+        if (mat.HasProperty("_Smoothness")) mat.SetFloat("_Smoothness", 0.55f);
 
         // Self-lit by the configured glow so it stays visible in the dark.
         float glow = Dice.Glow.Value;
         // A glow of zero or less leaves emission off. The value is read only when the material is
         // built, so a new glow needs ResetMaterial.
-        if (glow > 0f && load.HasProperty("_EmissionColor")) {
-            load.EnableKeyword("_EMISSION");
-            if (load.HasProperty("_EmissionMap")) load.SetTexture("_EmissionMap", tex);
-            load.SetColor("_EmissionColor", Color.white * glow);
-            load.globalIlluminationFlags = MaterialGlobalIlluminationFlags.RealtimeEmissive;
+        if (glow > 0f && mat.HasProperty("_EmissionColor")) {
+            mat.EnableKeyword("_EMISSION");
+            if (mat.HasProperty("_EmissionMap")) mat.SetTexture("_EmissionMap", tex);
+            mat.SetColor("_EmissionColor", Color.white * glow);
+            mat.globalIlluminationFlags = MaterialGlobalIlluminationFlags.RealtimeEmissive;
         }
 
-        load.hideFlags = HideFlags.DontUnloadUnusedAsset;
-        return load;
+        mat.hideFlags = HideFlags.DontUnloadUnusedAsset;
+        return mat;
     }
 }
