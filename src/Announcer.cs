@@ -23,7 +23,7 @@ internal static class Announcer
     /// </summary>
     private static string pending;
 
-    private static DRS.UI.UICoreForm form;
+    private static UICoreForm form;
     private static bool warned;
 
     public static void Show(string text)

@@ -120,7 +120,7 @@ internal static class BoscoBackup
                 p?.BoscoWeapons?.Remove(copy);           // EquipBoscoWeapon registered it
                 // Unity's bool check is false for an object that is already destroyed; that copy
                 // is unregistered but not counted.
-                if ((bool)copy) { UnityEngine.Object.Destroy(copy); removed++; }
+                if (copy) { UnityEngine.Object.Destroy(copy); removed++; }
             }
             catch (System.Exception e) { Plugin.Logger.LogError($"Bosco Backup: couldn't remove a weapon: {e}"); }
         }
